@@ -63,7 +63,7 @@ namespace String_FFIII
             file.Write(Header, 0, Header.Length);
             for (int i = 0; i < count; i++)
             {
-                tempfile = PackText(files[i].FullName);
+                tempfile = PackText(Path + "\\file" + i.ToString() + ".txt");
 
                 BitConverter.GetBytes(BaseAdr).CopyTo(Header, 16+i*8);
                 BitConverter.GetBytes(tempfile.Length).CopyTo(Header, 16 + i * 8 + 4);
