@@ -50,11 +50,9 @@ namespace TAG_Tool.Tests
         {
             byte[] keys = Encoding.ASCII.GetBytes("TITLE\0PARENTAL_LEVEL\0\0\0");
             var ms = new MemoryStream();
-            foreach (int v in new[] { 0x46535000, 0x101, 20 + 2 * 16, 20 + 2 * 16 + keys.Length, 2 }) ms.WriteInt(v);
-            ms.Write(DC.GetBytes(0, 2).Concat(DC.GetBytes(0x204, 2)).ToArray(), 0, 4);
-            foreach (int v in new[] { 10, 16, 0 }) ms.WriteInt(v);
-            ms.Write(DC.GetBytes(6, 2).Concat(DC.GetBytes(0x404, 2)).ToArray(), 0, 4);
-            foreach (int v in new[] { 4, 4, 16 }) ms.WriteInt(v);
+            // Header, then per field: key offset and format (two 16-bit halves), length, room, data offset.
+            foreach (int v in new[] { 0x46535000, 0x101, 20 + 2 * 16, 20 + 2 * 16 + keys.Length, 2,
+                0x204 << 16 | 0, 10, 16, 0, 0x404 << 16 | 6, 4, 4, 16 }) ms.WriteInt(v);
             ms.Write(keys, 0, keys.Length);
             ms.WriteString("Test Game\0\0\0\0\0\0\0", Encoding.UTF8, -1, false);
             ms.WriteInt(5);
