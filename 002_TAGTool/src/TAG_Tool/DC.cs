@@ -142,12 +142,12 @@ namespace TAG_Tool
             bool Yes = false;
             while (!Yes)
             {
-                len += EndMark.Length;
                 int q = stream.Read(end, 0, end.Length);
                 if (q == 0)
                 {
                     break;
                 }
+                len += q;
                 Yes = true;
                 for (int j = 0; j < EndMark.Length;j++ )
                 {
@@ -158,8 +158,8 @@ namespace TAG_Tool
             // Goes back over the bytes scanned and reads them again whole.
             stream.Seek(-len, SeekOrigin.Current);
             stream.Read(b, 0, b.Length);
-            // If the stream ends first, the trailing bytes are dropped as if they were the mark.
-            return enc.GetString(b, 0, len - EndMark.Length );
+            // If the stream ends first, there is no mark to drop.
+            return enc.GetString(b, 0, Yes ? len - EndMark.Length : len);
         }
 
         public static void WriteInt(this Stream stream, int value)
