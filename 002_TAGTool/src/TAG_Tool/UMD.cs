@@ -26,7 +26,7 @@ namespace TAG_Tool
         public UMD(string Path)
         {
             sPath = Path;
-            using (FileStream fs = new FileStream(sPath, FileMode.Open))
+            using (FileStream fs = new FileStream(sPath, FileMode.Open, FileAccess.Read))
             {
                 // The volume descriptor is always read from block 16; the LBA passed in is not
                 // used.
@@ -117,7 +117,7 @@ namespace TAG_Tool
             if (!(changed || Force)) return;
             if (rebuild || Force)
             {
-                using (FileStream src = new FileStream(sPath, FileMode.Open))
+                using (FileStream src = new FileStream(sPath, FileMode.Open, FileAccess.Read))
                 {
                     using (FileStream dst = new FileStream(target, FileMode.Create))
                     {
@@ -277,7 +277,7 @@ namespace TAG_Tool
             }
             using (FileStream fs = new FileStream(Path, FileMode.Create))
             {
-                using (FileStream iso = new FileStream(sPath, FileMode.Open))
+                using (FileStream iso = new FileStream(sPath, FileMode.Open, FileAccess.Read))
                 {
                     iso.Seek(dr.LBA * LB, SeekOrigin.Begin);
                     DC.CopyTo(iso, fs, -1, dr.DataLength);
