@@ -197,6 +197,9 @@ namespace TAG_Tool.Tests
             Assert.Equal(ProjectFat(), Extract(saved, Fat));
             Assert.Equal(new[] { before[0] + 1, before[1] + 1, before[2] + 1 },
                 new[] { saved.FindFile(B).LBA, saved.FindFile(C).LBA, saved.FindFile(Fat).LBA });
+            Assert.Equal((new FileInfo(image + ".new").Length + 2047) / 2048, saved.PVD.Volume_Space_Size);
+            // The object that saved now reads the rebuilt image, whose LBAs its records hold.
+            Assert.Equal(DataB, Extract(umd, B));
         }
 
         [Fact]

@@ -175,8 +175,15 @@ namespace TAG_Tool
                                 if (dr.DataLength % LB != 0) cLBA++;
                             }
                         }
+                        // The volume size, in both byte orders at 80, ends with the last file.
+                        dst.Seek(16 * LB + 80, SeekOrigin.Begin);
+                        dst.Write(DC.GetBytes_LE_BE(cLBA, 4), 0, 8);
+                        PVD.Volume_Space_Size = cLBA;
                     }
                 }
+                // The records now hold the rebuilt image's LBAs and sizes, so later calls use it.
+                sPath = target;
+                FormLayount();
             }
             else
             {
