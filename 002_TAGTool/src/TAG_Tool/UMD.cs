@@ -41,7 +41,7 @@ namespace TAG_Tool
                 }
                 // Needs every record loaded, since each file's room is the distance to the next
                 // record by LBA.
-                FormLayount();
+                FormLayout();
                 // Throws when PARAM.SFO or ICON0.PNG is missing, because FindFile returns null.
                 DirectoryRecord dr = FindFile("PSP_GAME\\PARAM.SFO");
                 fs.Seek(dr.LBA * LB, SeekOrigin.Begin);
@@ -183,7 +183,7 @@ namespace TAG_Tool
                 }
                 // The records now hold the rebuilt image's LBAs and sizes, so later calls use it.
                 sPath = target;
-                FormLayount();
+                FormLayout();
             }
             else
             {
@@ -308,7 +308,7 @@ namespace TAG_Tool
         /// Sorts by LBA and gives each record the block count up to the next record; the last gets
         /// 0, meaning no bound.
         /// </summary>
-        void FormLayount()
+        void FormLayout()
         {
             Files.Sort(CompareFilesByLBA);
             int count = Files.Count;
@@ -408,7 +408,7 @@ namespace TAG_Tool
             public int LBA;
             public int ParentDir;
             public string Name;
-            int ab;
+            int pad;
             /// <summary>
             /// Entry layout: name length, extended length, LBA at 2, parent number at 6, name at 8.
             /// </summary>
@@ -419,11 +419,11 @@ namespace TAG_Tool
                 Name = Encoding.ASCII.GetString(b, off + 8, b[off]);
                 // An odd name length is padded by one byte so the next entry starts on an even
                 // offset.
-                if (Name.Length % 2 == 1) ab = 1; else ab = 0;
+                if (Name.Length % 2 == 1) pad = 1; else pad = 0;
             }
             public int Length
             {
-                get { return Name.Length + 8 + ab; }
+                get { return Name.Length + 8 + pad; }
             }
         }
 
@@ -612,12 +612,12 @@ namespace TAG_Tool
 
                 header Header = new header(fs);
                 index_table[] IndexTables = new index_table[Header.index_table_entries];
-                for( int i = 0; i < (uint)Header.index_table_entries; i++)
+                for( int i = 0; i < Header.index_table_entries; i++)
                 {
                     IndexTables[i] = new index_table(fs);
                 }
                 byte[] end = new byte[1];
-                for (int i = 0; i < (uint)Header.index_table_entries; i++)
+                for (int i = 0; i < Header.index_table_entries; i++)
                 {
                     // Entries of any other format are skipped; a repeated key throws.
                     switch (IndexTables[i].param_fmt)
