@@ -139,19 +139,19 @@ namespace TAG_Tool
             byte[] b;
             byte[] end = new byte[EndMark.Length];
             int len = 0;
-            bool Yes = false;
-            while (!Yes)
+            bool found = false;
+            while (!found)
             {
-                int q = stream.Read(end, 0, end.Length);
-                if (q == 0)
+                int bytesRead = stream.Read(end, 0, end.Length);
+                if (bytesRead == 0)
                 {
                     break;
                 }
-                len += q;
-                Yes = true;
+                len += bytesRead;
+                found = true;
                 for (int j = 0; j < EndMark.Length;j++ )
                 {
-                    if (end[j] != EndMark[j]) Yes = false;
+                    if (end[j] != EndMark[j]) found = false;
                 }
             }
             b = new byte[len];
@@ -159,7 +159,7 @@ namespace TAG_Tool
             stream.Seek(-len, SeekOrigin.Current);
             stream.Read(b, 0, b.Length);
             // If the stream ends first, there is no mark to drop.
-            return enc.GetString(b, 0, Yes ? len - EndMark.Length : len);
+            return enc.GetString(b, 0, found ? len - EndMark.Length : len);
         }
 
         public static void WriteInt(this Stream stream, int value)
