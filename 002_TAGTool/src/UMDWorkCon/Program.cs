@@ -32,8 +32,8 @@ namespace UMDWorkCon
         public static void FixFAT(string ISOPath)
         {
             FileInfo fi = new FileInfo(ISOPath);
-            UMD u1 = new UMD(ISOPath);
-            UMD.DirectoryRecord fat = u1.FindFile("PSP_GAME\\USRDIR\\FILES\\FAT\\project.fat");
+            UMD umd = new UMD(ISOPath);
+            UMD.DirectoryRecord fat = umd.FindFile("PSP_GAME\\USRDIR\\FILES\\FAT\\project.fat");
             // Byte offset of the table: LBA times the 2048-byte block, e.g. LBA 0x100 gives
             // 0x80000.
             int FATBase = fat.LBA * UMD.LB;
@@ -43,7 +43,7 @@ namespace UMDWorkCon
                 // follow, and entries start at FATBase + 16.
                 fs.Seek(FATBase + 8, SeekOrigin.Begin);
                 int FileCount = fs.ReadInt();
-                int LengtLBATable = fs.ReadInt();
+                int LengthLBATable = fs.ReadInt();
                 Params[] TableLBA = new Params[FileCount];
                 for (int i = 0; i < FileCount; i++)
                 {
@@ -63,19 +63,19 @@ namespace UMDWorkCon
                     TableLBA[i]["Name"] = fs.ReadString(Encoding.ASCII, end, FATBase + (int)TableLBA[i]["NameOff"] + 16);
                     // Entry 0 is the root; any other entry appends its name to the parent path a
                     // directory entry set on it earlier.
-                    if (i == 0) TableLBA[i]["FullPath"] = (string)TableLBA[i]["Name"]; else TableLBA[i]["FullPath"] = (string)TableLBA[i]["FullPath"] + "\\" + (string)TableLBA[i]["Name"];
+                    if (i == 0) TableLBA[i]["FullPath"] = TableLBA[i]["Name"]; else TableLBA[i]["FullPath"] = TableLBA[i]["FullPath"] + "\\" + TableLBA[i]["Name"];
                     // Size 0 marks a directory: the low 16 bits of PackSize give the first child
                     // index and the high 16 bits the child count, e.g. 0x00030005 means entries 5,
                     // 6 and 7.
                     if ((int)TableLBA[i]["Size"] == 0)
                     {
-                        int b1 = (int)TableLBA[i]["PackSize"] % 0x10000;
-                        int b2 = (int)TableLBA[i]["PackSize"] / 0x10000;
+                        int firstChild = (int)TableLBA[i]["PackSize"] % 0x10000;
+                        int childCount = (int)TableLBA[i]["PackSize"] / 0x10000;
                         // A child index at or past FileCount throws; children must come after
                         // their parent so their path is set before they are read.
-                        for (int j = b1; j < b1 + b2; j++)
+                        for (int j = firstChild; j < firstChild + childCount; j++)
                         {
-                            TableLBA[j]["FullPath"] = (string)TableLBA[i]["FullPath"];
+                            TableLBA[j]["FullPath"] = TableLBA[i]["FullPath"];
                         }
                     }
                 }
@@ -86,7 +86,7 @@ namespace UMDWorkCon
                     if ((int)TableLBA[i]["Offset"] > 0)
                     {
                         // A path missing from the image gives null here, and the next line throws.
-                        UMD.DirectoryRecord f = u1.FindFile((string)TableLBA[i]["FullPath"]);
+                        UMD.DirectoryRecord f = umd.FindFile((string)TableLBA[i]["FullPath"]);
                         if ((int)TableLBA[i]["Offset"] != f.LBA )
                         {
                             TableLBA[i]["Offset"] = f.LBA;
