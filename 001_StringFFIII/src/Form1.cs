@@ -121,21 +121,21 @@ namespace String_FFIII
         }
         private Byte[] PackText(String Path)
         {
-            FileStream outfile = new FileStream(Path, FileMode.Open);
+            FileStream infile = new FileStream(Path, FileMode.Open);
 
             byte[] outbuf, filebuf;
-            string outstring;
-            int ptr, endptr, TextPtr;
+            string instring;
+            int id, endptr, TextPtr;
             string[] strings;
-            using (outfile)
+            using (infile)
             {
-                filebuf = new byte[outfile.Length];
-                outfile.Read(filebuf, 0, filebuf.Length);
-                outstring = Encoding.UTF8.GetString(filebuf);
+                filebuf = new byte[infile.Length];
+                infile.Read(filebuf, 0, filebuf.Length);
+                instring = Encoding.UTF8.GetString(filebuf);
 
                 // Blank lines are dropped. Every remaining line must keep the 12-character prefix,
                 // or the Substring calls below throw.
-                strings = outstring.Split(new string[] { "\r\n" },
+                strings = instring.Split(new string[] { "\r\n" },
                     StringSplitOptions.RemoveEmptyEntries);
 
                 endptr = 16+strings.Length*12;
@@ -165,9 +165,9 @@ namespace String_FFIII
                 byte[] tempbuf = new byte[]{0x01,0x00,0xCC,0xCC};
                 for (int i = 0; i < strings.Length; i++)
                 {
-                    ptr = int.Parse(strings[i].Substring(0,8),
+                    id = int.Parse(strings[i].Substring(0,8),
                         System.Globalization.NumberStyles.HexNumber);
-                    BitConverter.GetBytes(ptr).CopyTo(outbuf, 16 + i * 12);
+                    BitConverter.GetBytes(id).CopyTo(outbuf, 16 + i * 12);
                     tempbuf[0] = byte.Parse(strings[i].Substring(9, 1),
                         System.Globalization.NumberStyles.HexNumber);
                     tempbuf.CopyTo(outbuf, 16 + i * 12 + 4);
@@ -199,16 +199,16 @@ namespace String_FFIII
         {
             if (dlgFolder.ShowDialog() != DialogResult.OK) return;
             
-            DirectoryInfo fileInfo = new DirectoryInfo(dlgFolder.SelectedPath);
+            DirectoryInfo dirInfo = new DirectoryInfo(dlgFolder.SelectedPath);
             // The folder is named "@" plus the archive name. For example, "@data.bin" is packed
             // into "data.bin_new" next to it.
             using( FileStream file = new FileStream(
-                fileInfo.Parent.FullName
+                dirInfo.Parent.FullName
                 +"\\"
-                +fileInfo.Name.Substring(1)
+                +dirInfo.Name.Substring(1)
                 +"_new",FileMode.Create))
             {
-                this.PackDir(file, fileInfo.FullName);
+                this.PackDir(file, dirInfo.FullName);
             }
         }
     }
